@@ -1,0 +1,6 @@
+internal static class ModularVersion {
+    /// <summary>
+    /// Version string of the modular host release.
+    /// </summary>
+    internal const string Release = "1.1.4";
+}
