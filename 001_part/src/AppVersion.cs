@@ -1,1 +1,0 @@
-static class AppVersion { public static string Current { get { return "1.1.4"; } } }
