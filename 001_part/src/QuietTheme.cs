@@ -23,7 +23,7 @@ internal static class QuietTheme
 
     internal static Button Button(string text, bool primary)
     {
-        var button = new Button { Text = text, Dock = DockStyle.Fill, Margin = new Padding(6), FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false, BackColor = primary ? Accent : Raised, ForeColor = Text, Font = AppFonts.Create(10.5f, primary), Cursor = Cursors.Hand };
+        var button = new Button { Text = text, Dock = DockStyle.Fill, Margin = new Padding(4, 0, 4, 0), FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false, BackColor = primary ? Accent : Raised, ForeColor = Text, Font = AppFonts.Create(10.5f, primary), Cursor = Cursors.Hand };
         button.FlatAppearance.BorderSize = 0;
         Round(button, 10);
         return button;
