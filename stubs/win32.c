@@ -29,10 +29,17 @@ static int used;
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
 static void (*set_config)(void *, FcConfig *);
 
+/* The real function, from its library, which its caller has loaded already. */
+static void *real(const char *library, const char *name)
+{
+    void *handle = dlopen(library, RTLD_LAZY | RTLD_NOLOAD);
+    return handle ? dlsym(handle, name) : 0;
+}
+
 void pango_fc_font_map_set_config(void *map, FcConfig *config)
 {
     int i;
-    if (!set_config) set_config = (void (*)(void *, FcConfig *))dlsym(RTLD_NEXT, "pango_fc_font_map_set_config");
+    if (!set_config) set_config = (void (*)(void *, FcConfig *))real("libpangoft2-1.0.so.0", "pango_fc_font_map_set_config");
     pthread_mutex_lock(&gate);
     for (i = 0; i < used && maps[i].map != map; i++) ;
     if (i == used && used < MAPS) used++;
@@ -46,7 +53,7 @@ FcBool FcConfigAppFontAddFile(FcConfig *config, const FcChar8 *file)
     static FcBool (*add)(FcConfig *, const FcChar8 *);
     FcBool added;
     int i;
-    if (!add) add = (FcBool (*)(FcConfig *, const FcChar8 *))dlsym(RTLD_NEXT, "FcConfigAppFontAddFile");
+    if (!add) add = (FcBool (*)(FcConfig *, const FcChar8 *))real("libfontconfig.so.1", "FcConfigAppFontAddFile");
     added = add(config, file);
     if (!added || !set_config) return added;
     pthread_mutex_lock(&gate);

@@ -61,8 +61,7 @@ static class StartupRecovery {
     lock(Gate) {
       var s=Read(folder);
       if (!Flag(s,"enabled") || !Flag(s,"paused")) return;
-      // A task that cannot be turned back on stays paused; the next start tries again.
-      try { RecoveryTask.SetTaskEnabled(Exe(folder),true); } catch (Exception) { return; }
+      RecoveryTask.SetTaskEnabled(Exe(folder),true);
       Write(folder,true,false);
     }
   }

@@ -16,8 +16,6 @@ using System.Web.Script.Serialization;
 static class Setup
 {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-    const string Config = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <startup><supportedRuntime version=\"v4.0\" sku=\".NETFramework,Version=v4.8\" /></startup>\n" +
-        "  <dllmap dll=\"user32.dll\" target=\"libqgwin32.so\" />\n  <dllmap dll=\"gdi32.dll\" target=\"libqgwin32.so\" />\n</configuration>\n";
 
     static int Main(string[] args)
     {
@@ -54,7 +52,9 @@ static class Setup
             if (File.Exists(Path.Combine(build, name))) File.Copy(Path.Combine(build, name), Path.Combine(target, name), true);
         foreach (string name in new[] { "media/qgmedia.dll", "media/datachannel.dll", "media/THIRD-PARTY-NOTICES.txt" })
             File.WriteAllText(Path.Combine(target, name), "Placeholder for the remote module's media engine (" + name + ").\n");
-        File.WriteAllText(Path.Combine(target, "QuietGuard.exe.config"), Config);
+        using (Stream config = Assembly.GetExecutingAssembly().GetManifestResourceStream("Mono.Config"))
+        using (FileStream file = File.Create(Path.Combine(target, "QuietGuard.exe.config")))
+            config.CopyTo(file);
         string receipt = Path.Combine(target, "installation.json");
         if (!File.Exists(receipt))
             File.WriteAllText(receipt, Json.Serialize(new Dictionary<string, object> { { "installationId", Guid.NewGuid().ToString() }, { "generation", 1 }, { "product", "remote" }, { "modules", new[] { "remote" } } }));
