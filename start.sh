@@ -13,6 +13,7 @@ server=$!
 trap 'kill $server' EXIT
 until curl -s "http://127.0.0.1:$port/console/devices" >/dev/null; do sleep 0.2; done
 echo "{\"origin\":\"http://127.0.0.1:$port\"}" | (cd out/install && mono QuietGuard.exe --configure-cloud)
-echo "registration code: $(curl -s -X POST -d '{"account":"technician@example.com"}' "http://127.0.0.1:$port/console/codes")"
+curl -s -X POST -d '{"account":"technician@example.com"}' "http://127.0.0.1:$port/console/codes" |
+  python3 -c 'import json, sys; print("registration code:", json.load(sys.stdin)["code"])'
 cd out/install
 LD_PRELOAD="$PWD/libqgwin32.so" MONO_IOMAP=all mono QuietGuard.exe "$@"
