@@ -7,7 +7,7 @@ using System.IO;
 static class UpdateHealth {
   static volatile bool pending;
   public static bool Pending { get { return pending; } }
-  public static string Marker { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"updates","update-health.txt"); } }
+  static string Marker { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"updates","update-health.txt"); } }
   public static void Configure(string[] args) { pending=Array.IndexOf(args,"--update-health")>=0; }
   public static void Tick() {
     if (!pending) return;
