@@ -111,7 +111,7 @@ public class ConnectionTests
         Assert.True(SupportAccess.Exists && AdminConnection.HasRegistration());
         Assert.Equal("tech@example.com", SupportAccess.Account);
         AdminConnection.Heartbeat();
-        string session = Request(SupportAccess.DeviceId);
+        Request(SupportAccess.DeviceId);
         AdminConnection.Heartbeat();
         Assert.True(RemoteDesktop.Active);
         SupportAccess.Tick();
