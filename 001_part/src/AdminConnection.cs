@@ -20,6 +20,7 @@ static class AdminConnection {
   static Thread loop;
 
   static string FilePath { get { return Path.Combine(folder,"connection.json"); } }
+  static string Text(Dictionary<string,object> values,string name) { object v; return values!=null && values.TryGetValue(name,out v) ? v as string : null; }
   static bool Revoked(Dictionary<string,object> r) { object v; return r!=null && r.TryGetValue("revoked",out v) && object.Equals(v,true); }
 
   public static bool HasPersistentRegistration() { lock(Gate) return registration!=null && !Revoked(registration); }
@@ -32,12 +33,12 @@ static class AdminConnection {
 
   public static string Register(string name,string code,bool support) {
     var reply=Post("/api/register",new Dictionary<string,object>{ {"name",name},{"code",code},{"support",support} });
-    string id=reply.ContainsKey("deviceId") ? reply["deviceId"] as string : null, key=reply.ContainsKey("deviceKey") ? reply["deviceKey"] as string : null;
+    string id=Text(reply,"deviceId"), key=Text(reply,"deviceKey");
     Guid parsed;
     if (!Guid.TryParse(id,out parsed) || string.IsNullOrEmpty(key)) throw new IOException("등록 응답 형식 오류");
-    string label=reply.ContainsKey("label") && reply["label"] is string ? (string)reply["label"] : name;
+    string label=Text(reply,"label") ?? name;
     DeviceAuthorization.Deny();
-    if (support) SupportAccess.Begin(id,key,reply.ContainsKey("account") ? reply["account"] as string : null);
+    if (support) SupportAccess.Begin(id,key,Text(reply,"account"));
     else {
       var next=new Dictionary<string,object>{ {"deviceId",id},{"deviceKey",key},{"label",label} };
       ComponentTransaction.Atomic(FilePath,Json.Serialize(next));
@@ -118,8 +119,7 @@ static class AdminConnection {
     ConnectionDiagnostics.Event("heartbeat_ok");
     string session=null;
     if (reply.TryGetValue("session",out raw)) {
-      var request=raw as Dictionary<string,object>;
-      session=request!=null && request.ContainsKey("id") ? request["id"] as string : null;
+      session=Text(raw as Dictionary<string,object>,"id");
       if (session==null || !Allow(session,support)) { reply.Remove("session"); denied=session; session=null; }
       else ConnectionDiagnostics.Event("session_start",new Dictionary<string,object>{ {"sessionId",session} });
     }
@@ -147,10 +147,9 @@ static class AdminConnection {
       if (response==null) throw;
       using (response) {
         if (response.StatusCode==HttpStatusCode.Unauthorized) throw new UnauthorizedAccessException("관리 클라우드가 이 PC의 인증을 거부했습니다.");
-        object message;
         Dictionary<string,object> reply;
-        try { reply=Read(response); } catch (ArgumentException) { reply=new Dictionary<string,object>(); }
-        throw new IOException(reply.TryGetValue("message",out message) && message is string ? (string)message : "관리 클라우드 요청 실패 ("+(int)response.StatusCode+")");
+        try { reply=Read(response); } catch (ArgumentException) { reply=null; }
+        throw new IOException(Text(reply,"message") ?? "관리 클라우드 요청 실패 ("+(int)response.StatusCode+")");
       }
     }
   }
