@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -106,6 +107,20 @@ public class InstallationTests
         var restored = Repo.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(folder, "installation.json")));
         Assert.Equal(2, restored["generation"]);
         Assert.False(StartupRecovery.HasPendingInstall(folder));
+
+        // A backup that can't be deleted after the commit keeps the marker: Recover then only cleans up.
+        string journal = Path.Combine(folder, "updates", "component-transaction"), locked = "\"" + Path.Combine(journal, "QuietGuard.exe") + "\"";
+        File.WriteAllText(Path.Combine(stage, "QuietGuard.exe"), "newer");
+        try
+        {
+            ComponentTransaction.Apply(folder, stage, () => Process.Start("chattr", "+i " + locked).WaitForExit(60000));
+            ComponentTransaction.Recover(folder);
+            Assert.True(File.Exists(Path.Combine(journal, "committed")));
+        }
+        finally { Process.Start("chattr", "-i " + locked).WaitForExit(60000); }
+        ComponentTransaction.Recover(folder);
+        Assert.Equal("newer", File.ReadAllText(Path.Combine(folder, "QuietGuard.exe")));
+        Assert.False(Directory.Exists(journal));
     }
 
     [Fact]

@@ -62,7 +62,7 @@ internal static class ComponentTransaction
         // is tolerated.
         if (File.Exists(committed))
         {
-            try { Directory.Delete(journal, true); } catch (IOException) { }
+            try { DeleteCommitted(journal); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             return;
         }
         string state = Path.Combine(journal, "journal.json");
@@ -142,6 +142,21 @@ internal static class ComponentTransaction
         }
         catch { Recover(folder); throw; }
         // After commit, failing to delete the journal is harmless; the next Recover removes it.
-        try { Directory.Delete(journal, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        try { DeleteCommitted(journal); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// Deletes a committed journal with its marker last, so a delete that fails part way still
+    /// leaves the marker that tells Recover the update finished.
+    /// </summary>
+    static void DeleteCommitted(string journal)
+    {
+        foreach (string entry in Directory.GetFileSystemEntries(journal))
+            if (Path.GetFileName(entry) != "committed")
+            {
+                if (Directory.Exists(entry)) Directory.Delete(entry, true);
+                else File.Delete(entry);
+            }
+        Directory.Delete(journal, true);
     }
 }
