@@ -70,7 +70,7 @@ internal static partial class InstallationLinks
         object raw = new ShellLink();
         try
         {
-            Link link = (Link)raw;
+            IShellLinkW link = (IShellLinkW)raw;
             link.SetPath(Path.Combine(folder, "QuietGuard.exe"));
             link.SetWorkingDirectory(folder);
             link.SetArguments(arguments);
@@ -89,7 +89,7 @@ internal static partial class InstallationLinks
             ((IPersistFile)raw).Load(path, 0);
             // 32768 characters covers extended-length paths; flag 0x4 asks for the raw path.
             StringBuilder value = new StringBuilder(32768);
-            ((Link)raw).GetPath(value, value.Capacity, IntPtr.Zero, 0x4u);
+            ((IShellLinkW)raw).GetPath(value, value.Capacity, IntPtr.Zero, 0x4u);
             return value.ToString();
         }
         finally { Marshal.FinalReleaseComObject(raw); }
@@ -153,7 +153,7 @@ internal static partial class InstallationLinks
     /// reordered or removed.
     /// </summary>
     [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface Link
+    private interface IShellLinkW
     {
         void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder path, int size, IntPtr data, uint flags);
         void GetIDList(out IntPtr id);
