@@ -22,18 +22,18 @@ internal static class AdminHost
       var doc = new XmlDocument { XmlResolver = null };
       doc.LoadXml(text);
       var ns = new XmlNamespaceManager(doc.NameTable); ns.AddNamespace("t", "http://schemas.microsoft.com/windows/2004/02/mit/task");
-      Func<string,string> V=p=>{XmlNode n=doc.SelectSingleNode(p,ns); return n==null?"":n.InnerText;};
+      Func<string,string> value=p=>{XmlNode n=doc.SelectSingleNode(p,ns); return n==null?"":n.InnerText;};
       // The task counts as ours only if it has exactly one action and one principal and every
       // field matches what TaskXml writes. Any parse or query error returns false.
       return doc.SelectNodes("/t:Task/t:Actions/*", ns).Count == 1
         && doc.SelectNodes("/t:Task/t:Principals/*", ns).Count == 1
-        && V("/t:Task/t:RegistrationInfo/t:Description")==Description
-        && V("/t:Task/t:Principals/t:Principal/t:UserId")==sid
-        && V("/t:Task/t:Principals/t:Principal/t:LogonType")=="InteractiveToken"
-        && V("/t:Task/t:Principals/t:Principal/t:RunLevel")=="HighestAvailable"
-        && V("/t:Task/t:Actions/t:Exec/t:Arguments")=="--admin-host $(Arg0)"
-        && string.Equals(V("/t:Task/t:Actions/t:Exec/t:Command"),exe,StringComparison.OrdinalIgnoreCase)
-        && string.Equals(V("/t:Task/t:Actions/t:Exec/t:WorkingDirectory"),Path.GetDirectoryName(exe),StringComparison.OrdinalIgnoreCase);
+        && value("/t:Task/t:RegistrationInfo/t:Description")==Description
+        && value("/t:Task/t:Principals/t:Principal/t:UserId")==sid
+        && value("/t:Task/t:Principals/t:Principal/t:LogonType")=="InteractiveToken"
+        && value("/t:Task/t:Principals/t:Principal/t:RunLevel")=="HighestAvailable"
+        && value("/t:Task/t:Actions/t:Exec/t:Arguments")=="--admin-host $(Arg0)"
+        && string.Equals(value("/t:Task/t:Actions/t:Exec/t:Command"),exe,StringComparison.OrdinalIgnoreCase)
+        && string.Equals(value("/t:Task/t:Actions/t:Exec/t:WorkingDirectory"),Path.GetDirectoryName(exe),StringComparison.OrdinalIgnoreCase);
     }
     catch { return false; }
   }
