@@ -47,7 +47,7 @@ internal static class AdminHost
     {
       service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"));
       dynamic s = service; s.Connect(); taskFolder = s.GetFolder("\\");
-      try { var t=((dynamic)taskFolder).GetTask(TaskName(sid)); old=t;
+      try { old=((dynamic)taskFolder).GetTask(TaskName(sid));
       } catch(FileNotFoundException) {}
       catch(COMException x) { if (x.ErrorCode != unchecked((int)0x80070002)) throw; }
       string exe=Path.Combine(folder,"QuietGuard.exe");
