@@ -77,7 +77,7 @@ internal static class ComponentTransaction
         Dictionary<string, object> oldIdentity = files.ContainsKey("installation.json") && files["installation.json"] ? Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(backupIdentity)) : null;
         // The new epoch is written before files are restored, so a crash mid-restore still leaves
         // a higher generation.
-        Dictionary<string, object> wonEpoch = identity == null && oldIdentity == null ? null : NextEpoch(folder, oldIdentity, identity);
+        Dictionary<string, object> epoch = identity == null && oldIdentity == null ? null : NextEpoch(folder, oldIdentity, identity);
         foreach (KeyValuePair<string, bool> pair in files)
         {
             string live = Path.Combine(folder, pair.Key);
@@ -93,7 +93,7 @@ internal static class ComponentTransaction
             else if (File.Exists(live)) File.Delete(live);
         }
         // The restored identity takes the new generation so it is not older than the state file.
-        if (oldIdentity != null && wonEpoch != null) { oldIdentity["generation"] = wonEpoch["generation"]; Atomic(liveIdentity, Json.Serialize(oldIdentity)); }
+        if (oldIdentity != null && epoch != null) { oldIdentity["generation"] = epoch["generation"]; Atomic(liveIdentity, Json.Serialize(oldIdentity)); }
         Directory.Delete(journal, true);
     }
 
