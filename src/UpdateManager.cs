@@ -111,7 +111,6 @@ internal static class UpdateManager
     {
         if (!CanInstall) throw new IOException("업데이트를 먼저 확인하세요.");
         release.Verify(ready);
-        var start = new ProcessStartInfo(ready, "--manage \"" + folder.TrimEnd('\\') + "\"") { UseShellExecute = true };
-        Process.Start(start);
+        Process.Start(new ProcessStartInfo(ready, "--manage \"" + folder.TrimEnd('\\') + "\"") { UseShellExecute = true });
     }
 }
