@@ -84,7 +84,7 @@ internal static class UpdateManager
     {
         if (stopped) throw new OperationCanceledException();
         var request = (HttpWebRequest)WebRequest.Create(Origin + path);
-        request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 15000;
+        request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = ConnectionRecovery.ConnectTimeoutMs;
         var response = (HttpWebResponse)request.GetResponse();
         if (response.StatusCode != HttpStatusCode.OK) { response.Dispose(); throw new IOException(); }
         return response;
